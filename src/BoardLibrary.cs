@@ -456,6 +456,11 @@ namespace FenreNor
 
                         Thread.Sleep(10);
 
+                        // As on the serial port, pending input is drained so an old reply is not
+                        // read as the answer to this command.
+                        while (_socket.Available > 0)
+                            _socket.Receive(new byte[_socket.Available]);
+
                         // The socket send is ASCII, so any non-ASCII characters go out as '?'.
                         byte[] buffer = Encoding.ASCII.GetBytes(data);
 

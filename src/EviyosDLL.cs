@@ -663,8 +663,8 @@ namespace FenreNor
 
         /// <summary>
         /// Without verify, the command is just sent. With verify, the reply must be exactly "OK"
-        /// after trimming, and an "ERR" reply becomes FAILED_TO_WRITE even if the transport
-        /// reported an error.
+        /// after trimming; any other value, "ERR" among them, becomes FAILED_TO_WRITE, and a reply
+        /// that is missing or not for this command stays a transport error.
         /// </summary>
         private BoardError SendEviyosCommand(string command, string payload, bool verify = false)
         {
@@ -675,17 +675,20 @@ namespace FenreNor
                 return SendCommand(senddata);
             }
 
-            string result = string.Empty;
-            BoardError ret = ReadStringCommand(query, senddata, "OK", ref result);
+            // The reply is taken as it came, since ReadStringCommand turns an "ERR" value into a
+            // read failure.
+            string data;
+            BoardError ret = Exchange(senddata, query + "{OK}", out data);
             if (ret != BoardError.OK)
             {
-                if (string.Equals(result.Trim(), "ERR", StringComparison.Ordinal))
-                {
-                    return BoardError.FAILED_TO_WRITE;
-                }
                 return ret;
             }
-            if (!string.Equals(result.Trim(), "OK", StringComparison.Ordinal))
+            string result;
+            if (!TryGetResponseValue(data, query, out result))
+            {
+                return BoardError.FAILED_TO_READ;
+            }
+            if (!string.Equals(result, "OK", StringComparison.Ordinal))
             {
                 return BoardError.FAILED_TO_WRITE;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Windows.Forms;
@@ -100,20 +101,29 @@ namespace FenreNor
 
         byte[] rec_data = new byte[11];
 
-        // reads all bytes currently waiting on the port
+        // reads the reply to the command just sent
         private char[] rs232_read()
         {
-            // Only 1 ms is given for the reply. Anything arriving later is left in the buffer and
-            // becomes part of the next command's returnmsg, so replies can be empty or shifted by
-            // one command.
-            Thread.Sleep(1);
-
-            int readybyte = comport.BytesToRead;
-            char[] getstring = new char[readybyte];
-
-            comport.Read(getstring, 0, readybyte);
-
-            return getstring;
+            // Waits up to about 200 ms for the reply's closing '}', as LC20 does, so returnmsg
+            // holds this command's whole reply. Whatever arrived is returned if none comes.
+            List<char> list = new List<char>();
+            int t = 0;
+            while (t < 200)
+            {
+                if (comport.BytesToRead > 0)
+                {
+                    char c = (char)comport.ReadChar();
+                    list.Add(c);
+                    if (c == '}')
+                    {
+                        break;
+                    }
+                    continue;
+                }
+                Thread.Sleep(1);
+                t++;
+            }
+            return list.ToArray();
         }
 
         bool error;

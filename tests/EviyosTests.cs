@@ -37,6 +37,17 @@ public class EviyosTests
     }
 
     [Fact]
+    public void AnErrAnswerToAVerifiedSetIsAWriteFailure()
+    {
+        using (var standIn = new StandInBoard(0, "normalduration=ERR"))
+        using (var eviyos = standIn.Connect(new EviyosDLL()))
+        {
+            Assert.Equal(BoardError.FAILED_TO_WRITE, eviyos.SetNormalDuration(5, true));
+            Assert.Equal("normalduration{5}", standIn.Board.Frames.Last());
+        }
+    }
+
+    [Fact]
     public void OperationModeIsSetAndReadBack()
     {
         using (var standIn = StandInBoard.Serial(Com))

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using FenreNor;
 using Xunit;
@@ -105,6 +106,37 @@ public class LegacyDriverTests
             Assert.Equal("1.2.0.3", lc20.ReadFWVersion());
             Assert.Equal(new[] { "12SA{00042}", "00ST{}", "00EE{}" }, standIn.Board.Frames.Skip(11).Take(3));
             lc20.ComportDisconnect();
+        }
+    }
+
+    [Fact]
+    public void PCI_ReturnMsgHoldsTheReplyToEachCommand()
+    {
+        using (var standIn = StandInBoard.Serial(63))
+        {
+            var pci = new PCI();
+            Assert.Equal(0, pci.ComportConnect(63));
+            var replies = new List<string>();
+            pci.GetVer();
+            replies.Add(pci.GetReturnMsg());
+            pci.SetMode(1, 2);
+            replies.Add(pci.GetReturnMsg());
+            pci.GetVer();
+            replies.Add(pci.GetReturnMsg());
+            pci.SetStrobeIntensity(1, 200);
+            pci.SetConstIntensity(1, 15);
+            pci.SetStrobeConstIntensity(1, 255);
+            pci.SetStrobeDelay(1, 75);
+            pci.SetStrobeWidth(1, 9999);
+            pci.SetOutputDelay(1, 10);
+            pci.SetOutputWidth(1, 0);
+            pci.Strobe(12);
+            replies.Add(pci.GetReturnMsg());
+
+            Assert.Equal(new[] { "@VER{1203}", "@1WM{OK}", "@VER{1203}", "@ST{OK}" }, replies);
+            Assert.Equal(new[] { "1WS{C8}", "1WC{0F}", "1CS{FF}", "1ML{0075}", "1MD{9999}", "1MT{0010}", "1MO{0001}", "ST{C}" },
+                standIn.Board.Frames.Skip(3));
+            pci.ComportDisconnect();
         }
     }
 }

@@ -44,6 +44,19 @@ public class TransportTests
     }
 
     [Fact]
+    public void TcpDropsTheAnswerToAnUnreadSetBeforeTheNextCommand()
+    {
+        using (var standIn = new StandInBoard())
+        using (var eviyos = standIn.Connect(new EviyosDLL()))
+        {
+            int duration = 0;
+            Assert.Equal(BoardError.OK, eviyos.SetNormalDuration(5));
+            Assert.Equal(BoardError.OK, eviyos.ReadNormalDuration(ref duration));
+            Assert.Equal(5, duration);
+        }
+    }
+
+    [Fact]
     public void ConnectFailsWhenNothingAnswers()
     {
         var silent = new TcpListener(IPAddress.Loopback, 0);
