@@ -493,29 +493,32 @@ namespace FenreNor
         }
 
         /// <summary>
-        /// This path takes no lock and writes no log entry, unlike the string overload.
+        /// This path takes the same lock as the string overload but writes no log entry.
         /// </summary>
         internal bool Write(byte[] bytes)
         {
-            try
+            lock (_communicationLock)
             {
-                if (_communicationType == CommunicationType.Serial)
+                try
                 {
-                    if (!_comPort.IsOpen)
-                        return false;
+                    if (_communicationType == CommunicationType.Serial)
+                    {
+                        if (!_comPort.IsOpen)
+                            return false;
 
-                    _comPort.Write(bytes, 0, bytes.Length);
+                        _comPort.Write(bytes, 0, bytes.Length);
+                    }
+                    else
+                    {
+                        _socket.Send(bytes);
+                    }
+
+                    return true;
                 }
-                else
+                catch
                 {
-                    _socket.Send(bytes);
+                    return false;
                 }
-
-                return true;
-            }
-            catch
-            {
-                return false;
             }
         }
 

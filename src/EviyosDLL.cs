@@ -374,19 +374,28 @@ namespace FenreNor
                     {
                         // Rec. 709 luma weights. For example, pure green (0,255,0) becomes 182.
                         byte value = (byte)(0.2126 * pixel.R + 0.7152 * pixel.G + 0.0722 * pixel.B);
-                        Write(value);
+                        if (!Write(value))
+                        {
+                            return BoardError.FAILED_TO_WRITE;
+                        }
                     }
                     else if (format == PixelFormat.Format32bppRgb)
                     {
                         byte value = (byte)(0.2126 * pixel.R + 0.7152 * pixel.G + 0.0722 * pixel.B);
-                        Write(value);
+                        if (!Write(value))
+                        {
+                            return BoardError.FAILED_TO_WRITE;
+                        }
                     }
                     else
                     {
                         // Other pixel formats use a plain channel average, so the same image can
                         // send different bytes depending on its format.
                         byte value = (byte)((pixel.R + pixel.G + pixel.B) / 3);
-                        Write(value);
+                        if (!Write(value))
+                        {
+                            return BoardError.FAILED_TO_WRITE;
+                        }
                     }
                 }
             }
@@ -420,13 +429,14 @@ namespace FenreNor
             StringBuilder sb = new StringBuilder(width * height);
             StringBuilder logSb = new StringBuilder(width * height / 8);
 
+            // The reads at idx+1 and idx+2 assume at least 3 bytes per pixel in B,G,R order, which
+            // holds for the 24 and 32 bpp formats, so smaller and indexed formats are read as 24 bpp.
+            PixelFormat lockFormat = Image.GetPixelFormatSize(bitmap.PixelFormat) < 24 ? PixelFormat.Format24bppRgb : bitmap.PixelFormat;
             BitmapData bitmapData = bitmap.LockBits(
                 new Rectangle(0, 0, width, height),
                 ImageLockMode.ReadOnly,
-                bitmap.PixelFormat);
-            // The reads at idx+1 and idx+2 assume at least 3 bytes per pixel in B,G,R order, which
-            // holds for the 24 and 32 bpp formats.
-            int bytesPerPixel = Image.GetPixelFormatSize(bitmap.PixelFormat) / 8;
+                lockFormat);
+            int bytesPerPixel = Image.GetPixelFormatSize(lockFormat) / 8;
             int byteCount = bitmapData.Stride * bitmap.Height;
             byte[] pixels = new byte[byteCount];
             // Copy the pixel data out of the bitmap.
@@ -497,10 +507,11 @@ namespace FenreNor
             {
                 return BoardError.FAILED_TO_WRITE;
             }
-            // The payload is written raw between "@dat{" and "}". Write results after the opening
-            // marker are not checked, so OK only means the opening write succeeded.
-            Write(data.ToArray());
-            Write("}", true);
+            // The payload is written raw between "@dat{" and "}". OK means every part was written.
+            if (!Write(data.ToArray()) || !Write("}", true))
+            {
+                return BoardError.FAILED_TO_WRITE;
+            }
             return BoardError.OK;
         }
 
@@ -517,8 +528,10 @@ namespace FenreNor
                 return BoardError.FAILED_TO_WRITE;
             }
 
-            Write(data.ToArray());
-            Write("}", true);
+            if (!Write(data.ToArray()) || !Write("}", true))
+            {
+                return BoardError.FAILED_TO_WRITE;
+            }
             return BoardError.OK;
         }
 

@@ -204,10 +204,16 @@ namespace FenreNor
             DesignerSession session = new DesignerSession();
             session.Designer = designer;
             session.SendHandler = sendHandler;
-            // Disposing the owner also disposes its designer. The designer's FormClosed handler
-            // then removes the session.
+            // Disposing the owner also disposes its designer. A dispose raises no FormClosed, so
+            // the session is removed here as well.
             session.OwnerDisposedHandler = delegate
             {
+                DesignerSession currentSession;
+                if (OpenDesigners.TryGetValue(ownerKey, out currentSession) &&
+                    object.ReferenceEquals(currentSession, session))
+                {
+                    OpenDesigners.Remove(ownerKey);
+                }
                 if (!designer.IsDisposed && !designer.Disposing)
                 {
                     designer.Dispose();

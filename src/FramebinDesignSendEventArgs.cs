@@ -71,11 +71,12 @@ namespace FenreNor
                 {
                     return;
                 }
-            }
 
-            // The event is raised outside the lock so a handler that reads TransferSucceeded or
-            // reports again cannot deadlock.
-            RaiseStatus(message, null);
+                // The event is raised inside the lock, so a final report from another thread
+                // waits for it. The lock is re-entrant, so a handler on this thread that reads
+                // TransferSucceeded or reports again does not deadlock.
+                RaiseStatus(message, null);
+            }
         }
 
         public void ReportSuccess(string message = "Design successfully transferred to controller.")

@@ -41,20 +41,26 @@ namespace FenreNor
         private byte[] rs232_read()
         {
             var rs232_receive = new List<byte>();
-            // Blocks until a '}' arrives; with the default infinite ReadTimeout a silent
-            // controller hangs the caller here.
-            while (true)
+            // Reads until a '}' arrives. A controller silent for ReadTimeout ends the read with
+            // what arrived, which the callers take as a failed reply.
+            try
             {
-                var theByte = comport.ReadByte();
-                if (theByte != -1)
+                while (true)
                 {
-                    rs232_receive.Add((byte)theByte);         //-1 means end of string.
-                    // Every reply ends with '}', so it marks the end of one frame.
-                    if (theByte == 0x7D)                    //0x7D = '}'. Final sign of withoud error message.
+                    var theByte = comport.ReadByte();
+                    if (theByte != -1)
                     {
-                        break;
+                        rs232_receive.Add((byte)theByte);         //-1 means end of string.
+                        // Every reply ends with '}', so it marks the end of one frame.
+                        if (theByte == 0x7D)                    //0x7D = '}'. Final sign of withoud error message.
+                        {
+                            break;
+                        }
                     }
                 }
+            }
+            catch (TimeoutException)
+            {
             }
             return rs232_receive.ToArray();
         }
@@ -96,6 +102,7 @@ namespace FenreNor
                 comport.StopBits = StopBits.One;
                 comport.Parity = Parity.None;
                 comport.PortName = "COM" + portnum.ToString();
+                comport.ReadTimeout = 500;
                 comport.Open();
             }
             catch (UnauthorizedAccessException)
@@ -150,6 +157,8 @@ namespace FenreNor
                 }
                 else
                 {
+                    // A port without a controller is not kept open.
+                    comport.Close();
                     return 0x01;
                 }
             }

@@ -54,17 +54,25 @@ namespace FenreNor
         private byte[] rs232_read()
         {
             var rs232_receive = new List<byte>();
-            while (true)
+            // A controller silent for ReadTimeout ends the read with what arrived, which the
+            // callers take as a failed reply.
+            try
             {
-                var theByte = comport.ReadByte();
-                if (theByte != -1)
+                while (true)
                 {
-                    rs232_receive.Add((byte)theByte);         //-1 means end of string.
-                    if (theByte == 0x7D)                    //0x7D = '}'. Final sign of withoud error message.
+                    var theByte = comport.ReadByte();
+                    if (theByte != -1)
                     {
-                        break;
+                        rs232_receive.Add((byte)theByte);         //-1 means end of string.
+                        if (theByte == 0x7D)                    //0x7D = '}'. Final sign of withoud error message.
+                        {
+                            break;
+                        }
                     }
                 }
+            }
+            catch (TimeoutException)
+            {
             }
             return rs232_receive.ToArray();
         }
@@ -133,30 +141,41 @@ namespace FenreNor
             lock (socketLock)
             {
                 var result = new List<byte>();
-                // Each Receive waits at most this many milliseconds; on timeout Receive throws
-                // SocketException, which the Read methods do not catch.
+                // A closed socket, as after TCPIPDisconnect, reads nothing.
+                if (!newsock.Connected)
+                {
+                    return result.ToArray();
+                }
+                // Each Receive waits at most this many milliseconds; on timeout what arrived is
+                // returned, which the Read methods take as a failed reply.
                 newsock.ReceiveTimeout = timeout;
 
-                while (true)
+                try
                 {
-                    var bytesReceived = newsock.Receive(receiveBuffer);
-                    // Zero means the peer closed, so a partial frame without '}' is returned.
-                    if (bytesReceived <= 0)
+                    while (true)
                     {
-                        break;
-                    }
-
-                    for (var i = 0; i < bytesReceived; i++)
-                    {
-                        var value = receiveBuffer[i];
-                        result.Add(value);
-                        // Bytes after the first '}' in the same chunk are left in receiveBuffer
-                        // and dropped.
-                        if (value == 0x7D)
+                        var bytesReceived = newsock.Receive(receiveBuffer);
+                        // Zero means the peer closed, so a partial frame without '}' is returned.
+                        if (bytesReceived <= 0)
                         {
-                            return result.ToArray();
+                            break;
+                        }
+
+                        for (var i = 0; i < bytesReceived; i++)
+                        {
+                            var value = receiveBuffer[i];
+                            result.Add(value);
+                            // Bytes after the first '}' in the same chunk are left in receiveBuffer
+                            // and dropped.
+                            if (value == 0x7D)
+                            {
+                                return result.ToArray();
+                            }
                         }
                     }
+                }
+                catch (SocketException)
+                {
                 }
 
                 return result.ToArray();
@@ -219,6 +238,7 @@ namespace FenreNor
                 comport.StopBits = StopBits.One;
                 comport.Parity = Parity.None;
                 comport.PortName = "COM" + portnum.ToString();
+                comport.ReadTimeout = 500;
                 comport.Open();
             }
             catch (UnauthorizedAccessException)
@@ -268,6 +288,8 @@ namespace FenreNor
                 }
                 else
                 {
+                    // A port without a controller is not kept open.
+                    comport.Close();
                     return 0x01;
                 }
             }
@@ -298,8 +320,8 @@ namespace FenreNor
 
         public void TCPIPDisconnect()
         {
-            // Closes the socket but leaves connection on TCPIP, so later commands reach a closed
-            // socket.
+            // Closes the socket but leaves connection on TCPIP; later commands reach the closed
+            // socket, which sends and reads nothing.
             if (newsock != null)
             {
                 newsock.Close();

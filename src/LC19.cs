@@ -52,22 +52,28 @@ namespace FenreNor
         }
 
         /// <summary>
-        /// This loop has no timeout of its own and returns only after a '}' arrives. If the device
-        /// never answers, it blocks unless a read timeout on the port makes ReadByte throw.
+        /// This loop has no timeout of its own and returns after a '}' arrives. If the device
+        /// never answers, the port's read timeout makes ReadByte throw, and what arrived is
+        /// returned.
         /// </summary>
         private byte[] rs232_read()
         {
             List<byte> list = new List<byte>();
 
-            while (true)
+            try
             {
-                int b = comport.ReadByte();
-                if (b != -1)
+                while (true)
                 {
-                    list.Add((byte)b);
-                    if (b == '}') break;
+                    int b = comport.ReadByte();
+                    if (b != -1)
+                    {
+                        list.Add((byte)b);
+                        if (b == '}') break;
+                    }
                 }
             }
+            catch (TimeoutException)
+            { }
             return list.ToArray();
         }
 
@@ -131,29 +137,36 @@ namespace FenreNor
         /// <summary>
         /// Collects bytes up to and including the first '}'. Bytes after it in the same chunk are
         /// dropped. A return of 0 from Receive means the peer closed, and whatever was collected is
-        /// returned. A timeout throws SocketException and is not caught here.
+        /// returned, as on a timeout. A closed socket, as after TCPIPDisconnect, reads nothing.
         /// </summary>
         private byte[] tcpip_read(int timeout = 500)
         {
             lock (socketLock)
             {
                 List<byte> list = new List<byte>();
+                if (!newsock.Connected)
+                    return list.ToArray();
                 newsock.ReceiveTimeout = timeout;
 
-                while (true)
+                try
                 {
-                    int received = newsock.Receive(receiveBuffer);
-                    if (received <= 0)
-                        break;
-
-                    for (int i = 0; i < received; i++)
+                    while (true)
                     {
-                        byte b = receiveBuffer[i];
-                        list.Add(b);
-                        if (b == '}')
-                            return list.ToArray();
+                        int received = newsock.Receive(receiveBuffer);
+                        if (received <= 0)
+                            break;
+
+                        for (int i = 0; i < received; i++)
+                        {
+                            byte b = receiveBuffer[i];
+                            list.Add(b);
+                            if (b == '}')
+                                return list.ToArray();
+                        }
                     }
                 }
+                catch (SocketException)
+                { }
 
                 return list.ToArray();
             }
@@ -201,6 +214,7 @@ namespace FenreNor
                 comport.StopBits = StopBits.One;
                 comport.Parity = Parity.None;
                 comport.PortName = "COM" + portnum.ToString();
+                comport.ReadTimeout = 500;
                 comport.Open();
             }
             catch (UnauthorizedAccessException)
@@ -239,7 +253,11 @@ namespace FenreNor
                     return 0;
                 }
                 else
+                {
+                    // A port without a controller is not kept open.
+                    comport.Close();
                     return 1;
+                }
             }
             else
                 return 1;

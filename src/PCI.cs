@@ -105,8 +105,10 @@ namespace FenreNor
         private char[] rs232_read()
         {
             // Waits up to about 200 ms for the reply's closing '}', as LC20 does, so returnmsg
-            // holds this command's whole reply. Whatever arrived is returned if none comes.
+            // holds this command's whole reply. Whatever arrived is returned if none comes, and
+            // nothing if the port is not open.
             List<char> list = new List<char>();
+            if (comport.IsOpen == false) return list.ToArray();
             int t = 0;
             while (t < 200)
             {

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Threading.Tasks;
 using FenreNor;
 using Xunit;
 
@@ -73,7 +75,7 @@ public class ErrorPathTests
     }
 
     [Fact]
-    public void FailedHandshakesRefuseTheConnection()
+    public async Task FailedHandshakesRefuseTheConnection()
     {
         using (var standIn = StandInBoard.Serial(73, "00RV=ERR", "01RV=12"))
         {
@@ -83,6 +85,18 @@ public class ErrorPathTests
             Assert.Equal(1, new LC20().ComportConnect(73));
             Assert.Equal(1, new LC16().ComportConnect(74));
             Assert.Equal(1, new LC18().TCPIPConnect("127.0.0.1"));
+        }
+
+        // A port where nothing answers the probe fails the connect instead of waiting for ever.
+        using (var standIn = StandInBoard.Serial(76, "01RV=SILENT"))
+        {
+            var connects = new Func<int, byte>[] { new LC16().ComportConnect, new LC18().ComportConnect, new LC19().ComportConnect };
+            foreach (Func<int, byte> connect in connects)
+            {
+                Task<byte> probe = Task.Run(() => connect(76));
+                Assert.Same(probe, await Task.WhenAny(probe, Task.Delay(5000)));
+                Assert.Equal(1, await probe);
+            }
         }
     }
 

@@ -146,6 +146,7 @@ public class EviyosTests
         using (var eviyos = standIn.Connect(new EviyosDLL()))
         using (var gray = new Bitmap(330, 90, PixelFormat.Format24bppRgb))
         using (var mono = new Bitmap(320, 80, PixelFormat.Format24bppRgb))
+        using (var indexed = new Bitmap(320, 80, PixelFormat.Format1bppIndexed))
         {
             gray.SetPixel(1, 0, Color.FromArgb(0, 255, 0));
             gray.SetPixel(319, 79, Color.Red);
@@ -167,6 +168,14 @@ public class EviyosTests
             Assert.Equal(3200, bits.Length);
             Assert.Equal(0x81, bits[0]);
             Assert.Equal(0x01, bits[3199]);
+
+            // An indexed bitmap is sent by its colours; its palette's colour 1 is white.
+            BitmapData data = indexed.LockBits(new Rectangle(0, 0, 320, 80), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
+            System.Runtime.InteropServices.Marshal.WriteByte(data.Scan0, 0xA5);
+            indexed.UnlockBits(data);
+            Assert.Equal(BoardError.OK, eviyos.SendBitmapFast(indexed));
+            StandInBoard.Settle();
+            Assert.Equal(new byte[] { 0xA5, 0x00 }, standIn.Board.Payload("sfbf").Take(2));
             Assert.Equal(new byte[] { 0x40, 0x7D, 0x00 }, standIn.Board.Payload("dat"));
         }
     }

@@ -40,7 +40,7 @@ public class LegacyDriverTests
     [Fact]
     public void LC18_WorksOverTcpOnPort80()
     {
-        using (var standIn = new StandInBoard(80))
+        using (var standIn = new StandInBoard(80, "02RM=SILENT"))
         {
             var lc18 = new LC18();
             Assert.Equal(0, lc18.TCPIPConnect("127.0.0.1"));
@@ -52,14 +52,17 @@ public class LegacyDriverTests
             Assert.Equal(1234, lc18.ReadOutputWidth(2));
             Assert.Equal("1.2.0.3", lc18.ReadMasterFWVersion());
             Assert.Equal("1.2.0.3", lc18.ReadFWVersion());
+            // A reply that does not come, or a closed link, reads as the error value.
+            Assert.Equal(10000, lc18.ReadMode(2));
             lc18.TCPIPDisconnect();
+            Assert.Equal(10000, lc18.ReadConstIntensity(2));
         }
     }
 
     [Fact]
     public void LC19_WorksOverTcpOnPort110()
     {
-        using (var standIn = new StandInBoard(110))
+        using (var standIn = new StandInBoard(110, "03RM=SILENT"))
         {
             var lc19 = new LC19();
             Assert.Equal(0, lc19.TCPIPConnect("127.0.0.1"));
@@ -70,7 +73,9 @@ public class LegacyDriverTests
             Assert.Equal(12, lc19.ReadMultiplier(3));
             Assert.Equal(500, lc19.ReadStrobeDelay(3));
             Assert.Equal("1.2.0.3", lc19.ReadFWVersion());
+            Assert.Equal(10000, lc19.ReadMode(3));
             lc19.TCPIPDisconnect();
+            Assert.Equal(10000, lc19.ReadMultiplier(3));
         }
     }
 
@@ -115,6 +120,9 @@ public class LegacyDriverTests
         using (var standIn = StandInBoard.Serial(63))
         {
             var pci = new PCI();
+            // Before a connect nothing is sent and nothing read.
+            pci.SetMode(1, 2);
+            Assert.Equal("", pci.GetReturnMsg());
             Assert.Equal(0, pci.ComportConnect(63));
             var replies = new List<string>();
             pci.GetVer();

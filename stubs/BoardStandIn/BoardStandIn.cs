@@ -17,8 +17,9 @@ namespace FenreNor.StandIn
     /// its register, 0 when never set; S and a letter stores the payload under the R name (an
     /// empty payload resets it to 0); an LC21 limit read @00MX{i} reads register "00MXi"; any
     /// other frame reads its register when the payload is empty, else stores the payload. Sets and
-    /// actions answer OK; a register holding ERR answers ERR to every frame of its name. After
-    /// @sfb{ come 25,600 raw bytes, after @sfbf{ 3,200, after @dat{ raw bytes up to "}\r\n".
+    /// actions answer OK; a register holding ERR answers ERR to every frame of its name, and one
+    /// holding SILENT leaves them unanswered, as a board that misses a reply. After @sfb{ come
+    /// 25,600 raw bytes, after @sfbf{ 3,200, after @dat{ raw bytes up to "}\r\n".
     /// </summary>
     public sealed class BoardStandIn : IDisposable
     {
@@ -177,8 +178,11 @@ namespace FenreNor.StandIn
                         }
                         bool newLine = name == "dat" || input.SkipLineEnd();
 
-                        string reply = "@" + name + "{" + Answer(name, payload) + "}" + (newLine ? "\r\n" : "");
-                        client.Client.Send(Latin1.GetBytes(reply));
+                        string answer = Answer(name, payload);
+                        if (answer != null)
+                        {
+                            client.Client.Send(Latin1.GetBytes("@" + name + "{" + answer + "}" + (newLine ? "\r\n" : "")));
+                        }
                     }
                 }
             }
@@ -204,9 +208,9 @@ namespace FenreNor.StandIn
                 }
 
                 string value;
-                if (_registers.TryGetValue(name, out value) && value == "ERR")
+                if (_registers.TryGetValue(name, out value) && (value == "ERR" || value == "SILENT"))
                 {
-                    return "ERR";
+                    return value == "ERR" ? "ERR" : null;
                 }
 
                 bool code = name.Length == 4 && char.IsLetter(name[3]);
