@@ -208,9 +208,13 @@ namespace FenreNor.StandIn
                 }
 
                 string value;
-                if (_registers.TryGetValue(name, out value) && (value == "ERR" || value == "SILENT"))
+                if (_registers.TryGetValue(name, out value) && value == "ERR")
                 {
-                    return value == "ERR" ? "ERR" : null;
+                    return "ERR";
+                }
+                if (value == "SILENT")
+                {
+                    return null;
                 }
 
                 bool code = name.Length == 4 && char.IsLetter(name[3]);
