@@ -639,8 +639,8 @@ namespace FenreNor
         {
             // The master query has no address or channel, so '{' is at index 4 and the version
             // digits at 5 to 8.
-            char[] str = new char[7]
-            { '@', 'M', 'R', 'V', '{', '}', '\0' };
+            char[] str = new char[6]
+            { '@', 'M', 'R', 'V', '{', '}' };
 
             send_cmd(str: str);
             var ret = read_cmd();
