@@ -204,16 +204,22 @@ namespace FenreNor
             DesignerSession session = new DesignerSession();
             session.Designer = designer;
             session.SendHandler = sendHandler;
-            // Disposing the owner also disposes its designer. A dispose raises no FormClosed, so
-            // the session is removed here as well.
-            session.OwnerDisposedHandler = delegate
+            Action removeSession = delegate
             {
                 DesignerSession currentSession;
+                // Remove only if this exact session is still registered. A newer session for the
+                // same owner must not be dropped by an older form's close.
                 if (OpenDesigners.TryGetValue(ownerKey, out currentSession) &&
                     object.ReferenceEquals(currentSession, session))
                 {
                     OpenDesigners.Remove(ownerKey);
                 }
+            };
+            // Disposing the owner also disposes its designer. A dispose raises no FormClosed, so
+            // the session is removed here as well.
+            session.OwnerDisposedHandler = delegate
+            {
+                removeSession();
                 if (!designer.IsDisposed && !designer.Disposing)
                 {
                     designer.Dispose();
@@ -228,14 +234,7 @@ namespace FenreNor
             ownerKey.Disposed += session.OwnerDisposedHandler;
             designer.FormClosed += delegate
             {
-                DesignerSession currentSession;
-                // Remove only if this exact session is still registered. A newer session for the
-                // same owner must not be dropped by an older form's close.
-                if (OpenDesigners.TryGetValue(ownerKey, out currentSession) &&
-                    object.ReferenceEquals(currentSession, session))
-                {
-                    OpenDesigners.Remove(ownerKey);
-                }
+                removeSession();
                 ownerKey.Disposed -= session.OwnerDisposedHandler;
                 if (session.SendHandler != null)
                 {
