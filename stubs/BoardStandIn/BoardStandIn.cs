@@ -155,7 +155,7 @@ namespace FenreNor.StandIn
                     var input = new FrameInput(client.Client);
                     while (true)
                     {
-                        // Line endings and a trailing NUL between frames are skipped.
+                        // Line endings between frames are skipped.
                         if (input.ReadByte() != '@')
                         {
                             continue;
