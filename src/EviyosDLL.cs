@@ -323,7 +323,7 @@ namespace FenreNor
 
         public BoardError ReadMaxFrame(ref int value)
         {
-            BoardError result = ReadIntCommand("@maxframe", "@maxframe{}", 10, ref value);
+            BoardError result = ReadIntCommand("@maxframe", "@maxframe{}", PreviewMaxFrame, ref value);
             if (result == BoardError.OK)
             {
                 _maxFrame = value;

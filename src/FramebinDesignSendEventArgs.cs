@@ -127,7 +127,7 @@ namespace FenreNor
         /// <summary>
         /// Fixed size, not taken from Bitmap, so it may differ from the bitmap actually held.
         /// </summary>
-        public int Width => 320;
-        public int Height => 80;
+        public int Width => FramebinConverter.FrameWidth;
+        public int Height => FramebinConverter.FrameHeight;
     }
 }

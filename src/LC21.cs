@@ -550,7 +550,7 @@ namespace FenreNor
 
         private BoardError ReadMotorizedLensValue(string cmd, ref int value)
         {
-            return ReadIntCommand(cmd, cmd + "{}", 1000, ref value, 0);
+            return ReadIntCommand(cmd, cmd + "{}", PreviewMotorizedLensValue, ref value, 0);
         }
 
         /// <summary>
