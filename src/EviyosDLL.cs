@@ -3,7 +3,6 @@ using System.Threading;
 using System.Drawing.Imaging;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Drawing;
 
 namespace FenreNor
@@ -427,7 +426,6 @@ namespace FenreNor
             int width = bitmap.Width;
             int height = bitmap.Height;
             StringBuilder sb = new StringBuilder(width * height);
-            StringBuilder logSb = new StringBuilder(width * height / 8);
 
             // The reads at idx+1 and idx+2 assume at least 3 bytes per pixel in B,G,R order, which
             // holds for the 24 and 32 bpp formats, so smaller and indexed formats are read as 24 bpp.
@@ -471,7 +469,6 @@ namespace FenreNor
                             bitmap.UnlockBits(bitmapData);
                             return BoardError.FAILED_TO_WRITE;
                         }
-                        logSb.Append((char)tmpValue);
                     }
                 }
             }
@@ -486,7 +483,6 @@ namespace FenreNor
                     bitmap.UnlockBits(bitmapData);
                     return BoardError.FAILED_TO_WRITE;
                 }
-                logSb.Append((char)lastValue);
             }
 
             // Every exit after LockBits unlocks first. The final unlock comes before the closing
@@ -502,8 +498,7 @@ namespace FenreNor
 
         public BoardError SendData(List<byte> data)
         {
-            string command = "dat";
-            if (!Write("@" + command + "{", false))
+            if (!Write("@dat{", false))
             {
                 return BoardError.FAILED_TO_WRITE;
             }
@@ -522,13 +517,12 @@ namespace FenreNor
                 return BoardError.OUT_OF_RANGE;
             }
 
-            string command = "dat";
-            if (!Write("@" + command + "{", false))
+            if (!Write("@dat{", false))
             {
                 return BoardError.FAILED_TO_WRITE;
             }
 
-            if (!Write(data.ToArray()) || !Write("}", true))
+            if (!Write(data) || !Write("}", true))
             {
                 return BoardError.FAILED_TO_WRITE;
             }

@@ -598,12 +598,10 @@ namespace FenreNor
             {
                 if (hexstr[0] == cmd[0] && hexstr[5] == '{' && hexstr[10] == '}')
                 {
-                    string fw = "";
-                    fw = Convert.ToChar(hexstr[6]).ToString() + "." +
+                    return Convert.ToChar(hexstr[6]).ToString() + "." +
                         Convert.ToChar(hexstr[7]).ToString() + "." +
                         Convert.ToChar(hexstr[8]).ToString() + "." +
                         Convert.ToChar(hexstr[9]).ToString();
-                    return fw;
                 }
                 return "ERR";
             }
