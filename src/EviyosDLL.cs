@@ -463,8 +463,8 @@ namespace FenreNor
                     {
                         // A byte is emitted each time 8 bits are collected, so sb grows to one
                         // char per pixel across the whole image.
-                        byte tmpValue = Convert.ToByte(sb.ToString(sb.Length - 8, 8), 2);
-                        if (!Write(tmpValue))
+                        byte packedValue = Convert.ToByte(sb.ToString(sb.Length - 8, 8), 2);
+                        if (!Write(packedValue))
                         {
                             bitmap.UnlockBits(bitmapData);
                             return BoardError.FAILED_TO_WRITE;

@@ -129,8 +129,8 @@ namespace FenreNor
                 while (newsock.Available > 0)
                     newsock.Receive(receiveBuffer, 0, Math.Min(receiveBuffer.Length, newsock.Available), SocketFlags.None);
 
-                byte[] thisByte = Encoding.ASCII.GetBytes(str);
-                newsock.Send(thisByte);
+                byte[] sdata = Encoding.ASCII.GetBytes(str);
+                newsock.Send(sdata);
             }
         }
 

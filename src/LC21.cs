@@ -296,8 +296,8 @@ namespace FenreNor
 
             // The multiplier command letters differ between protocols. The accepted range is
             // 1..10, and a zero multiplier is rejected.
-            string payload = _newProtocol ? "RR" : "RU";
-            string cmd = "@" + ch.ToString("D2") + payload;
+            string code = _newProtocol ? "RR" : "RU";
+            string cmd = "@" + ch.ToString("D2") + code;
             return ReadIntCommand(cmd, cmd + "{}", 1, ref multiplier, 0);
         }
 
@@ -313,8 +313,8 @@ namespace FenreNor
                 return;
             }
 
-            string payload = _newProtocol ? "SR" : "SU";
-            SendCommand(ChannelCommand(ch, payload, multiplier.ToString()));
+            string code = _newProtocol ? "SR" : "SU";
+            SendCommand(ChannelCommand(ch, code, multiplier.ToString()));
         }
 
         public BoardError ReadIntensity(int ch, ref int intensity)
