@@ -619,7 +619,7 @@ namespace FenreNor
 
                         received.Add((byte)b);
 
-                        if ((byte)b == terminator)
+                        if (b == terminator)
                         {
                             // The reply bytes, including the terminator, are decoded as UTF-8 and
                             // then logged.
