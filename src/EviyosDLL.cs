@@ -369,32 +369,25 @@ namespace FenreNor
                 for (int j = 0; j < BitmapWidth; j++)
                 {
                     Color pixel = bitmap.GetPixel(j, i);
+                    byte value;
                     if (format == PixelFormat.Format24bppRgb)
                     {
                         // Rec. 709 luma weights. For example, pure green (0,255,0) becomes 182.
-                        byte value = (byte)(0.2126 * pixel.R + 0.7152 * pixel.G + 0.0722 * pixel.B);
-                        if (!Write(value))
-                        {
-                            return BoardError.FAILED_TO_WRITE;
-                        }
+                        value = (byte)(0.2126 * pixel.R + 0.7152 * pixel.G + 0.0722 * pixel.B);
                     }
                     else if (format == PixelFormat.Format32bppRgb)
                     {
-                        byte value = (byte)(0.2126 * pixel.R + 0.7152 * pixel.G + 0.0722 * pixel.B);
-                        if (!Write(value))
-                        {
-                            return BoardError.FAILED_TO_WRITE;
-                        }
+                        value = (byte)(0.2126 * pixel.R + 0.7152 * pixel.G + 0.0722 * pixel.B);
                     }
                     else
                     {
                         // Other pixel formats use a plain channel average, so the same image can
                         // send different bytes depending on its format.
-                        byte value = (byte)((pixel.R + pixel.G + pixel.B) / 3);
-                        if (!Write(value))
-                        {
-                            return BoardError.FAILED_TO_WRITE;
-                        }
+                        value = (byte)((pixel.R + pixel.G + pixel.B) / 3);
+                    }
+                    if (!Write(value))
+                    {
+                        return BoardError.FAILED_TO_WRITE;
                     }
                 }
             }
