@@ -491,16 +491,7 @@ namespace FenreNor
 
         public BoardError SendData(List<byte> data)
         {
-            if (!Write("@dat{", false))
-            {
-                return BoardError.FAILED_TO_WRITE;
-            }
-            // The payload is written raw between "@dat{" and "}". OK means every part was written.
-            if (!Write(data.ToArray()) || !Write("}", true))
-            {
-                return BoardError.FAILED_TO_WRITE;
-            }
-            return BoardError.OK;
+            return SendData(data.ToArray());
         }
 
         public BoardError SendData(byte[] data)
@@ -514,7 +505,7 @@ namespace FenreNor
             {
                 return BoardError.FAILED_TO_WRITE;
             }
-
+            // The payload is written raw between "@dat{" and "}". OK means every part was written.
             if (!Write(data) || !Write("}", true))
             {
                 return BoardError.FAILED_TO_WRITE;
